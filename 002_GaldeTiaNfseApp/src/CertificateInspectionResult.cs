@@ -1,0 +1,3 @@
+namespace GaldeTia.Nfse.App;
+
+public sealed record CertificateInspectionResult(bool IsValid, string Message, string? Thumbprint, DateTime? NotAfter);
