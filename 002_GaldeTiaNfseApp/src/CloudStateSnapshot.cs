@@ -64,8 +64,8 @@ public static class CloudStateSnapshot
         restored.Company.CertificateExpiresAt = localState.Company.CertificateExpiresAt;
         // A blank local backup folder falls back to the default rather than staying empty.
         restored.Company.BackupFolder = string.IsNullOrWhiteSpace(localState.Company.BackupFolder) ? CompanySettings.DefaultBackupFolder : localState.Company.BackupFolder;
-        // Set to a fixed address rather than copied from either state.
-        restored.Company.ControlPlaneBaseUrl = "https://galdetia.example";
+        // Kept from the local state, so a restore never moves the app to another server.
+        restored.Company.ControlPlaneBaseUrl = localState.Company.ControlPlaneBaseUrl;
         // File paths are cleared so no restored note points at files that are not on this machine.
         foreach (var note in restored.Notes)
         {

@@ -31,10 +31,12 @@ public sealed class CompanyRegistryClient
     /// One client per instance is reused for all providers. The 20-second timeout applies to each
     /// request on its own.
     /// </summary>
-    private readonly HttpClient _httpClient = new() { Timeout = TimeSpan.FromSeconds(20) };
+    private readonly HttpClient _httpClient;
 
-    public CompanyRegistryClient()
+    public CompanyRegistryClient(HttpClient? httpClient = null)
     {
+        _httpClient = httpClient ?? new HttpClient();
+        _httpClient.Timeout = TimeSpan.FromSeconds(20);
         _httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("GaldeTia-Nfse/1.1");
     }
 

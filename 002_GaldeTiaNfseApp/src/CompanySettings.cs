@@ -5,6 +5,8 @@
  * optional dates begin as null. The plan price default comes from a constant that the license
  * check response also uses.
  */
+using System.IO;
+
 namespace GaldeTia.Nfse.App;
 
 public sealed class CompanySettings

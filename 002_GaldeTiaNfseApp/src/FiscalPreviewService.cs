@@ -5,7 +5,7 @@
  */
 using GaldeTia.Nfse.App;
 
-namespace GaldeTia.Nfse.App;
+namespace GaldeTia.Nfse.Fiscal;
 
 /// <summary>
 /// Calcula a prévia dos tributos informativos que compõem a DPS pela versão 1.02:

@@ -16,7 +16,7 @@ public sealed class LocalAppState
     public int AuthorizedThisMonth => Notes.Count(note =>
         note.CreatedAt.Year == DateTime.Now.Year &&
         note.CreatedAt.Month == DateTime.Now.Month &&
-        note.Status is LocalNoteStatus.Authorized or LocalNoteStatus.Cancelled or LocalNoteStatus.Verification);
+        note.Status is LocalNoteStatus.Issued or LocalNoteStatus.Cancelled or LocalNoteStatus.Verification);
 
     public bool RequiresPayment =>
         AuthorizedThisMonth >= FreeMonthlyLimit && !License.PaidPlanActive;

@@ -125,7 +125,7 @@ public partial class MainWindow : Window
         }
         if (string.IsNullOrWhiteSpace(_state.Company.ControlPlaneBaseUrl))
         {
-            _state.Company.ControlPlaneBaseUrl = "https://galdetia.example";
+            _state.Company.ControlPlaneBaseUrl = CompanySettings.DefaultControlPlaneBaseUrl;
         }
         // The monthly price is reset to 9.90 on every start, whatever was saved; EmitNote_Click
         // only uses it when the licence has no positive PlanPrice.
@@ -368,13 +368,13 @@ public partial class MainWindow : Window
     {
         try
         {
-            var manifest = await _appUpdateClient.CheckAsync("https://galdetia.example");
+            var manifest = await _appUpdateClient.CheckAsync(_state.Company.ControlPlaneBaseUrl);
             if (manifest is null) return;
             var updatesDirectory = System.IO.Path.Combine(_store.RootPath, "Updates");
             // A version whose earlier update was recorded as failed is not downloaded again.
             if (AppUpdateClient.IsUpdateSuppressed(updatesDirectory, manifest.ApplicationVersion)) return;
             StatusText.Text = $"Atualização {manifest.ApplicationVersion} encontrada. Baixando...";
-            var updaterPath = await _appUpdateClient.DownloadAndVerifyAsync("https://galdetia.example", manifest, updatesDirectory);
+            var updaterPath = await _appUpdateClient.DownloadAndVerifyAsync(_state.Company.ControlPlaneBaseUrl, manifest, updatesDirectory);
             // One failure file per version, for example update-failed-<version>.txt, handed to the
             // updater; IsUpdateSuppressed reads the same Updates folder.
             var failureFile = System.IO.Path.Combine(updatesDirectory, $"update-failed-{manifest.ApplicationVersion}.txt");
@@ -1695,7 +1695,7 @@ public partial class MainWindow : Window
             CbsRate = ParseDecimal(CbsRateTextBox.Text),
             DefaultCClassTrib = CClassTribTextBox.Text.Trim(),
             BackupFolder = string.IsNullOrWhiteSpace(BackupFolderTextBox.Text) ? CompanySettings.DefaultBackupFolder : BackupFolderTextBox.Text.Trim(),
-            ControlPlaneBaseUrl = "https://galdetia.example",
+            ControlPlaneBaseUrl = _state.Company.ControlPlaneBaseUrl,
             MonthlyPlanPrice = 9.90m
         };
     }

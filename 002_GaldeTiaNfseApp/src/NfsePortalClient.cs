@@ -19,6 +19,16 @@ public sealed record PortalDpsCheckResult(bool Found, int DpsNumber, string Acce
 
 public sealed class NfsePortalClient
 {
+    /// <summary>
+    /// Makes the handler each check sends through; the client certificate is added to it.
+    /// </summary>
+    private readonly Func<HttpClientHandler> _createHandler;
+
+    public NfsePortalClient(Func<HttpClientHandler>? createHandler = null)
+    {
+        _createHandler = createHandler ?? (() => new HttpClientHandler());
+    }
+
     public async Task<PortalDpsCheckResult> CheckDpsAsync(CompanySettings settings, string certificatePassword, CancellationToken cancellationToken = default)
     {
         // Non-digits are stripped first, so a formatted code still parses; an empty or overflowing
@@ -44,7 +54,7 @@ public sealed class NfsePortalClient
         var baseUrl = string.Equals(settings.Environment, "Produção", StringComparison.OrdinalIgnoreCase)
             ? "https://sefin.nfse.gov.br/v2"
             : "https://sefin.producaorestrita.nfse.gov.br/v2";
-        using var handler = new HttpClientHandler();
+        using var handler = _createHandler();
         handler.ClientCertificates.Add(certificate);
         // The 12-second timeout applies to each request, and an expiry surfaces as a cancellation
         // exception.

@@ -25,10 +25,13 @@ public sealed class OfficialNfseCatalogClient
     /// <summary>
     /// One client per instance, with a 45-second timeout for the large download.
     /// </summary>
-    private readonly HttpClient _httpClient = new()
+    private readonly HttpClient _httpClient;
+
+    public OfficialNfseCatalogClient(HttpClient? httpClient = null)
     {
-        Timeout = TimeSpan.FromSeconds(45)
-    };
+        _httpClient = httpClient ?? new HttpClient();
+        _httpClient.Timeout = TimeSpan.FromSeconds(45);
+    }
 
     /// <summary>
     /// The direct download address; it is also stored as Source on every option built from the
