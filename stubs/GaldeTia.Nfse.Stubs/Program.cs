@@ -116,7 +116,7 @@ app.MapGet("/updates/manifest.json", () =>
         ? Directory.GetFiles(updatesPath, "GaldeTia-Nfse-*.zip")
             .Select(path => (path, version: Version.TryParse(Path.GetFileNameWithoutExtension(path)["GaldeTia-Nfse-".Length..], out var v) ? v : null))
             .Where(item => item.version is not null)
-            .MaxBy(item => item.version)
+            .OrderByDescending(item => item.version).FirstOrDefault()
         : default;
     if (newest.path is null) return Results.NotFound();
     var notes = Path.ChangeExtension(newest.path, ".txt");
