@@ -154,7 +154,7 @@ public sealed class AppUpdateClient
     private static bool TryBuildUri(string baseUrl, string pathOrUrl, out Uri uri)
     {
         if (Uri.TryCreate(pathOrUrl, UriKind.Absolute, out var absoluteUri)
-            && (absoluteUri.Scheme == Uri.UriSchemeHttps || absoluteUri.Scheme == Uri.UriSchemeHttp))
+            && (absoluteUri.Scheme == Uri.UriSchemeHttps || (absoluteUri.Scheme == Uri.UriSchemeHttp && absoluteUri.IsLoopback)))
         {
             uri = absoluteUri;
             return true;
@@ -162,7 +162,7 @@ public sealed class AppUpdateClient
 
         if (Uri.TryCreate(baseUrl.TrimEnd('/') + "/", UriKind.Absolute, out var baseUri)
             && Uri.TryCreate(baseUri, pathOrUrl.TrimStart('/'), out var relativeUri)
-            && (relativeUri.Scheme == Uri.UriSchemeHttps || relativeUri.Scheme == Uri.UriSchemeHttp))
+            && (relativeUri.Scheme == Uri.UriSchemeHttps || (relativeUri.Scheme == Uri.UriSchemeHttp && relativeUri.IsLoopback)))
         {
             uri = relativeUri;
             return true;
@@ -174,12 +174,12 @@ public sealed class AppUpdateClient
 
     /// <summary>
     /// Normaliza o endereço informado ou recorre ao publicador oficial quando
-    /// ele não é um endereço HTTP(S) válido.
+    /// ele não é um endereço HTTPS válido (HTTP só vale para este computador).
     /// </summary>
     private static string ResolveBaseUrl(string baseUrl)
     {
         return Uri.TryCreate(baseUrl, UriKind.Absolute, out var uri)
-               && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp)
+               && (uri.Scheme == Uri.UriSchemeHttps || (uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback))
                && !string.IsNullOrWhiteSpace(uri.Host)
             ? uri.GetLeftPart(UriPartial.Path).TrimEnd('/')
             : "https://updates.example";

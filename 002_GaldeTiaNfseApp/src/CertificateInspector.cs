@@ -32,16 +32,18 @@ public static class CertificateInspector
             // subject whose digits include that run, such as "CN=ACME:12345678000190".
             var cnpjMatches = string.IsNullOrWhiteSpace(normalizedCnpj)
                 || normalizedSubject.Contains(normalizedCnpj, StringComparison.Ordinal);
-            // A certificate that has already expired also meets this test. The success flag
-            // depends only on the CNPJ match, never on expiry.
+            // Success needs the CNPJ match and a certificate that has not expired yet.
+            var expired = certificate.NotAfter <= DateTime.Now;
             var expiresSoon = certificate.NotAfter <= DateTime.Now.AddDays(30);
-            // A CNPJ mismatch takes priority over the expiry warning.
+            // A CNPJ mismatch takes priority over the expiry messages.
             var message = !cnpjMatches
                 ? "O certificado foi carregado, mas o CNPJ informado não foi localizado no titular."
-                : expiresSoon
-                    ? $"Certificado válido, mas vence em {certificate.NotAfter:dd/MM/yyyy}. Renove em menos de 30 dias."
-                    : $"Certificado válido até {certificate.NotAfter:dd/MM/yyyy}.";
-            return new CertificateInspectionResult(cnpjMatches, message, certificate.Thumbprint ?? string.Empty, certificate.NotAfter);
+                : expired
+                    ? $"O certificado venceu em {certificate.NotAfter:dd/MM/yyyy}. Renove-o para emitir."
+                    : expiresSoon
+                        ? $"Certificado válido, mas vence em {certificate.NotAfter:dd/MM/yyyy}. Renove em menos de 30 dias."
+                        : $"Certificado válido até {certificate.NotAfter:dd/MM/yyyy}.";
+            return new CertificateInspectionResult(cnpjMatches && !expired, message, certificate.Thumbprint ?? string.Empty, certificate.NotAfter);
         }
         catch (CryptographicException)
         {
@@ -72,8 +74,8 @@ public static class CertificateInspector
 
     /// <summary>
     /// Picks the first store certificate, in store order rather than by expiry, that has a private
-    /// key, matches the thumbprint if one is given (case-insensitive) and matches the CNPJ. Success
-    /// here ignores the expiry date.
+    /// key, matches the thumbprint if one is given (case-insensitive) and matches the CNPJ. An
+    /// expired pick is not a success.
     /// </summary>
     public static CertificateInspectionResult InspectA3(string cnpj, string? thumbprint = null)
     {
@@ -92,6 +94,8 @@ public static class CertificateInspector
             return new CertificateInspectionResult(false, "Nenhum certificado A3 com chave privada e CNPJ compatível foi encontrado no repositório do Windows.", string.Empty, null);
         }
 
-        return new CertificateInspectionResult(true, $"Certificado encontrado no repositório do Windows até {selected.NotAfter:dd/MM/yyyy}.", selected.Thumbprint ?? string.Empty, selected.NotAfter);
+        return selected.NotAfter <= DateTime.Now
+            ? new CertificateInspectionResult(false, $"O certificado A3 venceu em {selected.NotAfter:dd/MM/yyyy}. Renove-o para emitir.", selected.Thumbprint ?? string.Empty, selected.NotAfter)
+            : new CertificateInspectionResult(true, $"Certificado encontrado no repositório do Windows até {selected.NotAfter:dd/MM/yyyy}.", selected.Thumbprint ?? string.Empty, selected.NotAfter);
     }
 }

@@ -536,7 +536,14 @@ public partial class MainWindow : Window
         // Saved before the network call, so the settings are kept even if provisioning fails; the
         // second save keeps any key it adds.
         _store.Save(_state);
-        await EnsureLicenseKeyAsync(Environment.MachineName);
+        try
+        {
+            await EnsureLicenseKeyAsync(Environment.MachineName);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+        {
+            // Without the server the key stays empty and the next sync provisions it.
+        }
         _store.Save(_state);
         // Awaited, so an import can replace _state before the backup below is written.
         await OfferCloudImportOrUploadAsync(isNewOrChangedCompany);
@@ -1179,8 +1186,16 @@ public partial class MainWindow : Window
             // The licence price wins when positive; otherwise the company's monthly price is
             // charged.
             var amount = _state.License.PlanPrice > 0 ? _state.License.PlanPrice : _state.Company.MonthlyPlanPrice;
-            var charge = await _controlPlane.CreatePixChargeAsync(_state.Company.ControlPlaneBaseUrl,
-                new PixChargeRequest(_state.Company.Cnpj, _state.License.LicenseKey, amount, reference));
+            PixChargeResponse? charge = null;
+            try
+            {
+                charge = await _controlPlane.CreatePixChargeAsync(_state.Company.ControlPlaneBaseUrl,
+                    new PixChargeRequest(_state.Company.Cnpj, _state.License.LicenseKey, amount, reference));
+            }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+            {
+                // Without the server no Pix is created; the message below still explains the limit.
+            }
             if (charge is not null && !string.IsNullOrWhiteSpace(charge.PixCopyPaste))
             {
                 // The copy-and-paste Pix code goes to the clipboard; without one only the
@@ -1400,11 +1415,12 @@ public partial class MainWindow : Window
         // A counter of 0 or less is treated as 1; the series falls back to "1" when blank, and the
         // identifier joins CNPJ, series and number with pipes, for example "12345678000190|1|7".
         var number = _state.Company.NextDpsNumber <= 0 ? 1 : _state.Company.NextDpsNumber;
+        var series = string.IsNullOrWhiteSpace(_state.Company.DpsSeries) ? "1" : _state.Company.DpsSeries;
         note = new NoteRecord
         {
-            DpsSeries = string.IsNullOrWhiteSpace(_state.Company.DpsSeries) ? "1" : _state.Company.DpsSeries,
+            DpsSeries = series,
             DpsNumber = number,
-            DpsIdentifier = $"{_state.Company.Cnpj}|{_state.Company.DpsSeries}|{number}",
+            DpsIdentifier = $"{_state.Company.Cnpj}|{series}|{number}",
             CustomerName = customer.Name,
             CustomerDocument = customer.Document,
             ServiceCode = service.NationalTaxCode,

@@ -1,3 +1,4 @@
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using GaldeTia.Nfse.App;
 using GaldeTia.Nfse.Fiscal;
@@ -111,7 +112,7 @@ public sealed class LocalRulesTests
     }
 
     [Fact]
-    public void A1CertificateIsCheckedForPasswordCnpjAndExpiry()
+    public void CertificatesAreCheckedForPasswordCnpjAndExpiry()
     {
         var valid = TestHost.CreatePfx("11222333000181", "senha", DateTimeOffset.Now.AddYears(1));
         var expired = TestHost.CreatePfx("11222333000181", "senha", DateTimeOffset.Now.AddDays(-1));
@@ -122,7 +123,18 @@ public sealed class LocalRulesTests
         Assert.StartsWith("Não foi possível abrir", CertificateInspector.InspectA1(valid, "errada", "11222333000181").Message);
         Assert.False(CertificateInspector.InspectA1(valid, "senha", "44555666000199").IsValid);
         var old = CertificateInspector.InspectA1(expired, "senha", "11222333000181");
-        Assert.True(old.IsValid);
-        Assert.Contains("vence em", old.Message);
+        Assert.False(old.IsValid);
+        Assert.Contains("venceu em", old.Message);
+
+        using (var store = new X509Store("My", StoreLocation.CurrentUser))
+        {
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(X509CertificateLoader.LoadPkcs12FromFile(
+                TestHost.CreatePfx("99888777000166", "senha", DateTimeOffset.Now.AddDays(-1)), "senha",
+                X509KeyStorageFlags.Exportable));
+        }
+        var oldA3 = CertificateInspector.InspectA3("99888777000166");
+        Assert.False(oldA3.IsValid);
+        Assert.Contains("venceu em", oldA3.Message);
     }
 }

@@ -46,6 +46,8 @@ public sealed class UpdateAndControlPlaneTests(StubServer stub)
         await Assert.ThrowsAsync<InvalidDataException>(() =>
             client.DownloadAndVerifyAsync(stub.BaseUrl, manifest with { Sha256 = new string('0', 64) }, updates));
         Assert.False(File.Exists(zipPath));
+        await Assert.ThrowsAsync<InvalidDataException>(() =>
+            client.DownloadAndVerifyAsync(stub.BaseUrl, manifest with { DownloadUrl = "http://updates.invalid/pacote.zip" }, updates));
     }
 
     [Fact]
