@@ -5,7 +5,7 @@ namespace GaldeTia.Nfse.Tests;
 
 public sealed class UpdaterTests
 {
-    private static readonly string Updater = TestHost.BuiltProgram("001_part/src", "GaldeTia.Nfse.Updater");
+    private static readonly string Updater = TestHost.BuiltProgram("src/GaldeTia.Nfse.Updater", "GaldeTia.Nfse.Updater");
 
     /// <summary>A managed assembly of file version 1.1.14 stands in for the app's executable.</summary>
     private static readonly string ApplicationBinary = typeof(UpdaterTests).Assembly.Location;
