@@ -361,8 +361,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Looks for a newer build and skips any version recorded as suppressed in the Updates folder.
-    /// It downloads and verifies the updater, starts it and closes the application so the updater
-    /// can replace the files.
+    /// It downloads and verifies the update package, starts the updater and closes the application
+    /// so the updater can replace the files.
     /// </summary>
     private async Task CheckForApplicationUpdateAsync()
     {
@@ -374,13 +374,13 @@ public partial class MainWindow : Window
             // A version whose earlier update was recorded as failed is not downloaded again.
             if (AppUpdateClient.IsUpdateSuppressed(updatesDirectory, manifest.ApplicationVersion)) return;
             StatusText.Text = $"Atualização {manifest.ApplicationVersion} encontrada. Baixando...";
-            var updaterPath = await _appUpdateClient.DownloadAndVerifyAsync(_state.Company.ControlPlaneBaseUrl, manifest, updatesDirectory);
+            var zipPath = await _appUpdateClient.DownloadAndVerifyAsync(_state.Company.ControlPlaneBaseUrl, manifest, updatesDirectory);
             // One failure file per version, for example update-failed-<version>.txt, handed to the
             // updater; IsUpdateSuppressed reads the same Updates folder.
             var failureFile = System.IO.Path.Combine(updatesDirectory, $"update-failed-{manifest.ApplicationVersion}.txt");
             // When the updater cannot be started the app keeps running on the current version with
             // a status message.
-            if (!_appUpdateClient.StartUpdater(updaterPath, AppContext.BaseDirectory, manifest.ApplicationVersion, failureFile))
+            if (!_appUpdateClient.StartUpdater(zipPath, AppContext.BaseDirectory, manifest.ApplicationVersion, failureFile))
             {
                 StatusText.Text = "Atualização baixada, mas o atualizador não está instalado nesta cópia.";
                 return;

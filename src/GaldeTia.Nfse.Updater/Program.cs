@@ -128,8 +128,8 @@ internal class Program
     /// <summary>Aguarda o App encerrar. Devolve false se o timeout estourar (60s).</summary>
     private static bool WaitForParent(int processId)
     {
-        const int timeoutSeconds = 120;
-        for (var iteration = 0; iteration < timeoutSeconds; iteration++)
+        const int maxAttempts = 120;
+        for (var iteration = 0; iteration < maxAttempts; iteration++)
         {
             try
             {
@@ -229,15 +229,15 @@ internal class Program
             try
             {
                 Directory.CreateDirectory(desktop);
-                dynamic target = shellType.InvokeMember(
+                dynamic shortcut = shellType.InvokeMember(
                     "CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null,
                     shell, new object[] { shortcutPath })!;
-                target.TargetPath = applicationPath;
-                target.WorkingDirectory = applicationDirectory;
-                target.IconLocation = $"{applicationPath},0";
-                target.Description = "GaldeTia Emissor NFS-e";
-                target.Save();
-                Marshal.FinalReleaseComObject(target);
+                shortcut.TargetPath = applicationPath;
+                shortcut.WorkingDirectory = applicationDirectory;
+                shortcut.IconLocation = $"{applicationPath},0";
+                shortcut.Description = "GaldeTia Emissor NFS-e";
+                shortcut.Save();
+                Marshal.FinalReleaseComObject(shortcut);
             }
             finally
             {
