@@ -1,3 +1,5 @@
+using GaldeTia.Nfse.Fiscal;
+
 namespace GaldeTia.Nfse.App;
 
 public sealed class LocalAppState
@@ -9,7 +11,7 @@ public sealed class LocalAppState
     public LicenseState License { get; set; } = new();
     public int FreeMonthlyLimit { get; set; } = 5;
     public int MonthlyPaidUnlockCount { get; set; }
-    public string FiscalRulesVersion { get; set; } = "2027.01";
+    public string FiscalRulesVersion { get; set; } = FiscalPreviewService.CurrentRulesVersion;
     public string FiscalRulesSource { get; set; } = "NT009 v1.02 / Anexos IBS-CBS";
     public DateTime FiscalRulesUpdatedAt { get; set; } = DateTime.Now;
 

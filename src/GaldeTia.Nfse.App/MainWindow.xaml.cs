@@ -530,8 +530,8 @@ public partial class MainWindow : Window
         }
         // The rules version and source are set to fixed values on every save, whatever version
         // SyncControlPlaneAsync had downloaded.
-        _state.FiscalRulesVersion = "2027.01";
-        _state.FiscalRulesSource = "NFS-e Nacional / NT009 v1.02 / Anexos IBS-CBS";
+        _state.FiscalRulesVersion = FiscalPreviewService.CurrentRulesVersion;
+        _state.FiscalRulesSource = FiscalPreviewService.CurrentRulesSource;
         _state.FiscalRulesUpdatedAt = DateTime.Now;
         // Saved before the network call, so the settings are kept even if provisioning fails; the
         // second save keeps any key it adds.

@@ -1,3 +1,5 @@
+using GaldeTia.Nfse.Fiscal;
+
 namespace GaldeTia.Nfse.App;
 
 public sealed class NoteRecord
@@ -18,7 +20,7 @@ public sealed class NoteRecord
     public decimal CbsValue { get; set; }
     public decimal NetValue { get; set; }
     public LocalNoteStatus Status { get; set; }
-    public string RulesVersion { get; set; } = "2027.01";
+    public string RulesVersion { get; set; } = FiscalPreviewService.CurrentRulesVersion;
     public string XmlPath { get; set; } = string.Empty;
     public string PdfPath { get; set; } = string.Empty;
     public string NfseNumber { get; set; } = string.Empty;

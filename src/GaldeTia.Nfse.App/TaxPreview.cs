@@ -1,8 +1,10 @@
+using GaldeTia.Nfse.Fiscal;
+
 namespace GaldeTia.Nfse.App;
 
 public sealed class TaxPreview
 {
-    public string RulesVersion { get; init; } = "2027.01";
+    public string RulesVersion { get; init; } = FiscalPreviewService.CurrentRulesVersion;
     public decimal ServiceValue { get; init; }
     public decimal IssValue { get; init; }
     public decimal IbsValue { get; init; }
