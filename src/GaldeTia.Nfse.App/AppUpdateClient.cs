@@ -147,8 +147,7 @@ public sealed class AppUpdateClient
         startInfo.ArgumentList.Add(expectedVersion);
         startInfo.ArgumentList.Add("--failure-marker");
         startInfo.ArgumentList.Add(failureMarker);
-        var process = Process.Start(startInfo);
-        return process is not null;
+        return Process.Start(startInfo) is not null;
     }
 
     private static bool TryBuildUri(string baseUrl, string pathOrUrl, out Uri uri)

@@ -9,7 +9,6 @@
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using GaldeTia.Nfse.App;
 
 namespace GaldeTia.Nfse.App;
 

@@ -1660,7 +1660,7 @@ public partial class MainWindow : Window
         var panel = new StackPanel();
         panel.Children.Add(new TextBlock { Text = title, Foreground = (Brush)FindResource("Tinta"), FontSize = 14, FontWeight = FontWeights.SemiBold });
         panel.Children.Add(new TextBlock { Text = detail, Foreground = (Brush)FindResource("TextoSuave"), FontSize = 12, Margin = new Thickness(0, 4, 0, 0) });
-        var card = new Border
+        return new Border
         {
             Background = (Brush)FindResource("Superficie"),
             BorderBrush = (Brush)FindResource("Linha"),
@@ -1670,7 +1670,6 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 0, 0, 10),
             Child = panel
         };
-        return card;
     }
 
     /// <summary>

@@ -4,8 +4,6 @@
  */
 using System;
 using System.Windows;
-using System.Windows;
-using System.IO.Compression;
 
 namespace GaldeTia.Nfse.Installer;
 
@@ -22,9 +20,7 @@ public class App : Application
     {
         base.OnStartup(e);
 
-        var installerWindow = new InstallerWindow();
-
-        MainWindow = installerWindow;
-        installerWindow.Show();
+        MainWindow = new InstallerWindow();
+        MainWindow.Show();
     }
 }

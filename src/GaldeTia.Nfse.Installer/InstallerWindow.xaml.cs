@@ -122,7 +122,6 @@ public partial class InstallerWindow : Window
             MessageBox.Show(
                 $"Não foi possível instalar o aplicativo.\n\n{ex.Message}",
                 "Erro na instalação",
-                
                 MessageBoxButton.OK,
                 MessageBoxImage.Error);
         }
